@@ -88,7 +88,7 @@ namespace AldaVio.ODA
         /// </summary>
         internal static bool MD5HashEquals(string fileNameAndPath, string md5Hash)
         {
-            using (var fs = new FileStream(fileNameAndPath, FileMode.Open))
+            using (var fs = new FileStream(fileNameAndPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var md5 = new System.Security.Cryptography.MD5CryptoServiceProvider())
                 {
                     byte[] hash = md5.ComputeHash(fs);
@@ -99,7 +99,7 @@ namespace AldaVio.ODA
         }
         internal static string GetMD5Hash(string fileNameAndPath)
         {
-            using (var fs = new FileStream(fileNameAndPath, FileMode.Open))
+            using (var fs = new FileStream(fileNameAndPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var md5 = new System.Security.Cryptography.MD5CryptoServiceProvider())
             {
                 byte[] hash = md5.ComputeHash(fs);

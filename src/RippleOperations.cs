@@ -14,6 +14,8 @@ namespace AldaVio.ODA
     public class RippleOperations
     {
         public List<string> RetryList = new List<string>();
+        // The drawings that the running pass has backed up; only these are restored before a retry.
+        private readonly List<string> backupList = new List<string>();
         private int progressMax;
         private static readonly object sync = new object();
 
@@ -51,6 +53,7 @@ namespace AldaVio.ODA
             // The database layer must be initialised before any task starts, because each task
             // calls readFile on the shared host straight away.
             TD_Db.odInitialize(s);
+            this.backupList.Clear();
             // This is the highest progress index, not the count. For 10 drawings it is 9. Each
             // task reports a step of 1 as it starts scanning.
             this.progressMax = settings.TheDrawingsCollection.Count - 1;
@@ -100,9 +103,13 @@ namespace AldaVio.ODA
                             });
                     continue;
                 }
-                // The drawing is restored from its backup before the retry, so the retry starts
-                // from the content as it was before the failed save.
-                File.Copy(backupFileName, fileName, true);
+                // The drawing is restored from its backup before the retry only when this pass
+                // made that backup, so the retry starts from the content as it was before the
+                // failed save. An older backup would discard later edits, so it is not restored.
+                if (this.backupList.Contains(fileName))
+                {
+                    File.Copy(backupFileName, fileName, true);
+                }
                 var tasksTmp = RippleLocationDelimiterToOneDrawing(settings, fileName, hostApp);
                 // Reading Result blocks until the retry task has finished.
                 foreach (var result in tasksTmp.Result)
@@ -325,14 +332,18 @@ namespace AldaVio.ODA
                                                 // delimiter.
                                                 autoElevAndSlot = fullLocationFromFigure.Substring(lastLocationDelimiter + 1);
 
-                                                // The joining delimiter falls back to the old one
-                                                // when no new one is configured.
+                                                // Each delimiter falls back to the old one when no
+                                                // new one is configured.
                                                 string delims = string.IsNullOrEmpty(settings.NewLocationDelimiter)
                                                                     ? settings.LocationDelimiter
                                                                     : settings.NewLocationDelimiter;
 
-                                                autoPanel = autoPanel.Replace(settings.LocationDelimiter, settings.NewLocationDelimiter);
-                                                autoElevAndSlot = autoElevAndSlot.Replace(settings.ElevationSlotDelimiter, settings.NewElevationSlotDelimiter);
+                                                autoPanel = autoPanel.Replace(settings.LocationDelimiter, delims);
+                                                autoElevAndSlot = autoElevAndSlot.Replace(
+                                                    settings.ElevationSlotDelimiter,
+                                                    string.IsNullOrEmpty(settings.NewElevationSlotDelimiter)
+                                                        ? settings.ElevationSlotDelimiter
+                                                        : settings.NewElevationSlotDelimiter);
                                                 // Worked example: old ".", new "/", elevation/slot
                                                 // delimiter "-" changed to "_". The value "P1.A.2-4"
                                                 // becomes "P1/A" + "/" + "2_4", which gives
@@ -359,10 +370,10 @@ namespace AldaVio.ODA
                                             }
 
                                             mm.StopTransaction(mtrdbbtrovcpovlocaton);
-                                            mm.StopTransaction(mtrdbbtrovcp);
                                         }
                                     }
 
+                                    mm.StopTransaction(mtrdbbtrovcp);
                                     j.step();
                                 }
 
@@ -392,6 +403,7 @@ namespace AldaVio.ODA
                                 // Saves are serialised through the same lock as opening.
                                 lock (sync)
                                 {
+                                    this.backupList.Add(fileName);
                                     if (settings.UIMessageHandler != null)
                                     {
                                         settings.UIMessageHandler.Report(string.Format("Saving: {0}", fileName));
@@ -419,6 +431,7 @@ namespace AldaVio.ODA
                             }
                             catch (OdError ex)
                             {
+                                lock (sync)
                                 if (!this.RetryList.Contains(fileName))
                                 {
                                     this.RetryList.Add(fileName);
@@ -445,6 +458,7 @@ namespace AldaVio.ODA
                             }
                             catch (Exception ex)
                             {
+                                lock (sync)
                                 if (!this.RetryList.Contains(fileName))
                                 {
                                     this.RetryList.Add(fileName);
@@ -509,6 +523,7 @@ namespace AldaVio.ODA
             hostApp.setMtMode(1);
 
             TD_Db.odInitialize(s);
+            this.backupList.Clear();
             this.progressMax = settings.TheDrawingsCollection.Count - 1;
 
             var tasks = new Task<List<RippleOpReturnValue>>[settings.TheDrawingsCollection.Count];
@@ -546,7 +561,10 @@ namespace AldaVio.ODA
                             });
                     continue;
                 }
-                File.Copy(backupFileName, fileName, true);
+                if (this.backupList.Contains(fileName))
+                {
+                    File.Copy(backupFileName, fileName, true);
+                }
                 var tasksTmp = RippleLocationsToOneDrawing(settings, fileName, hostApp);
                 foreach (var result in tasksTmp.Result)
                 {
@@ -804,7 +822,7 @@ namespace AldaVio.ODA
                                                                 updatedAnyLocations++;
                                                             }
                                                         }
-                                                        else
+                                                        else if (fullLocationFromFigure == loc.OldQualifiedLocation)
                                                         {
                                                             // Probably crap data - but let's update anyway - no elev or slot
                                                             locationAttribute.setTextString(
@@ -830,9 +848,9 @@ namespace AldaVio.ODA
                                                     }
 
                                                     mm.StopTransaction(mtrdbbtrovcpov);
-                                                    mm.StopTransaction(mtrdbbtrovcp);
                                                 }
                                             }
+                                            mm.StopTransaction(mtrdbbtrovcp);
                                             j.step();
                                         }
 
@@ -872,6 +890,7 @@ namespace AldaVio.ODA
                                 File.Copy(pDb.getFilename(), pDb.getFilename() + settings.BackupExtension, true);
                                 lock (sync)
                                 {
+                                    this.backupList.Add(fileName);
                                     if (settings.UIMessageHandler != null)
                                     {
                                         settings.UIMessageHandler.Report(string.Format("Saving: {0}", fileName));
@@ -895,6 +914,7 @@ namespace AldaVio.ODA
                             }
                             catch (OdError ex)
                             {
+                                lock (sync)
                                 if (!this.RetryList.Contains(fileName))
                                 {
                                     this.RetryList.Add(fileName);
@@ -921,6 +941,7 @@ namespace AldaVio.ODA
                             }
                             catch (Exception ex)
                             {
+                                lock (sync)
                                 if (!this.RetryList.Contains(fileName))
                                 {
                                     this.RetryList.Add(fileName);
@@ -980,6 +1001,7 @@ namespace AldaVio.ODA
             hostApp.setMtMode(1);
 
             TD_Db.odInitialize(s);
+            this.backupList.Clear();
             this.progressMax = settings.TheDrawingsCollection.Count - 1;
 
             var tasks = new Task<List<RippleOpReturnValue>>[settings.TheDrawingsCollection.Count];
@@ -1017,7 +1039,10 @@ namespace AldaVio.ODA
                             });
                     continue;
                 }
-                File.Copy(backupFileName, fileName, true);
+                if (this.backupList.Contains(fileName))
+                {
+                    File.Copy(backupFileName, fileName, true);
+                }
                 var tasksTmp = RippleSignalTypesToOneDrawing(settings, fileName, hostApp);
                 foreach (var result in tasksTmp.Result)
                 {
@@ -1257,6 +1282,7 @@ namespace AldaVio.ODA
 
                             if (newColor == null)
                             {
+                                mm.StopTransaction(mtrdbltrmao);
                                 mm.StopTransaction(mtrdbltr);
                                 mm.StopTransaction(mtrdblt);
                                 returnList.Add(
@@ -1461,6 +1487,7 @@ namespace AldaVio.ODA
                                 File.Copy(pDb.getFilename(), pDb.getFilename() + settings.BackupExtension, true);
                                 lock (sync)
                                 {
+                                    this.backupList.Add(fileName);
                                     if (settings.UIMessageHandler != null)
                                     {
                                         settings.UIMessageHandler.Report(string.Format("Saving: {0}", fileName));
@@ -1491,6 +1518,7 @@ namespace AldaVio.ODA
                             }
                             catch (OdError ex)
                             {
+                                lock (sync)
                                 if (!this.RetryList.Contains(fileName))
                                 {
                                     this.RetryList.Add(fileName);
@@ -1517,6 +1545,7 @@ namespace AldaVio.ODA
                             }
                             catch (Exception ex)
                             {
+                                lock (sync)
                                 if (!this.RetryList.Contains(fileName))
                                 {
                                     this.RetryList.Add(fileName);
@@ -1575,6 +1604,7 @@ namespace AldaVio.ODA
             hostApp.setMtMode(1);
 
             TD_Db.odInitialize(s);
+            this.backupList.Clear();
 
             var tasks = new Task<List<RippleOpReturnValue>>[settings.TheDrawingsCollection.Count];
             for (int i = 0; i < settings.TheDrawingsCollection.Count; i++)
@@ -1611,7 +1641,10 @@ namespace AldaVio.ODA
                             });
                     continue;
                 }
-                File.Copy(backupFileName, fileName, true);
+                if (this.backupList.Contains(fileName))
+                {
+                    File.Copy(backupFileName, fileName, true);
+                }
                 var tasksTmp = RippleSystemsToOneDrawing(settings, fileName, hostApp);
                 foreach (var result in tasksTmp.Result)
                 {
@@ -1894,7 +1927,6 @@ namespace AldaVio.ODA
                                                         // saving.
                                                         saveMe = true;
                                                         mm.StopTransaction(mtrdbbtrovcpov);
-                                                        mm.StopTransaction(mtrdbbtrovcp);
                                                     }
                                                     else
                                                     {
@@ -1904,6 +1936,7 @@ namespace AldaVio.ODA
                                             }
                                         }
 
+                                        mm.StopTransaction(mtrdbbtrovcp);
                                         j.step();
                                     }
 
@@ -1938,6 +1971,7 @@ namespace AldaVio.ODA
                             File.Copy(pDb.getFilename(), pDb.getFilename() + settings.BackupExtension, true);
                             lock (sync)
                             {
+                                this.backupList.Add(fileName);
                                 if (settings.UIMessageHandler != null)
                                 {
                                     settings.UIMessageHandler.Report(string.Format("Saving: {0}", fileName));
@@ -1961,6 +1995,7 @@ namespace AldaVio.ODA
                         }
                         catch (OdError ex)
                         {
+                            lock (sync)
                             if (!this.RetryList.Contains(fileName))
                             {
                                 this.RetryList.Add(fileName);
@@ -1987,6 +2022,7 @@ namespace AldaVio.ODA
                         }
                         catch (Exception ex)
                         {
+                            lock (sync)
                             if (!this.RetryList.Contains(fileName))
                             {
                                 this.RetryList.Add(fileName);

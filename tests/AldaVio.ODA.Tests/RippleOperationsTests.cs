@@ -80,6 +80,11 @@ namespace AldaVio.ODA.Tests
             Assert.Equal("VERSION|AC1032\nLAYER|0|7|Continuous\nBLOCK|*Model_Space\nINSERT|1A\nATTRIB|Location|P1/A/2_4\nLINE|1B\n"
                 + "INSERT|1C\nATTRIB|location|LCP 3/1_2\nBLOCK|*Paper_Space\nINSERT|2A\nATTRIB|Location|P9.9-9\n", Read(path));
             Assert.Equal(original, File.ReadAllText(path + ".~BAK"));
+
+            // With no new delimiters set, the old ones are kept.
+            string other = Drawing("B.dwg", "VERSION|AC1032", "BLOCK|*Model_Space", "INSERT|1A", "ATTRIB|Location|P1.A.2-4");
+            Assert.Equal("OK Found and updated P1.A.2-4 to P1.A.2-4\nOK Successfully Saved", await Run("RippleLocationDelimiterToOneDrawing",
+                new RippleProjectLocationDelimiterConfig { IgnoreList = new List<string>() }, other));
         }
 
         [Fact]
@@ -100,7 +105,7 @@ namespace AldaVio.ODA.Tests
         public async Task LocationsPassRenamesExactPanelsOnly()
         {
             string path = Drawing("A.dwg", "VERSION|AC1032", "BLOCK|*Model_Space", "INSERT|1A", "ATTRIB|Location|LCP A1.2-4",
-                "INSERT|1B", "ATTRIB|Location|LCP A1 A.2-4", "INSERT|1C", "ATTRIB|Location|LCP A1");
+                "INSERT|1B", "ATTRIB|Location|LCP A1 A.2-4", "INSERT|1C", "ATTRIB|Location|LCP A1", "INSERT|1D", "ATTRIB|Location|LCP A1 A");
             string original = File.ReadAllText(path);
             var settings = new RippleProjectLocationsConfig
             {
@@ -117,7 +122,7 @@ namespace AldaVio.ODA.Tests
             Assert.Equal("OK Found and updated LCP A1.2-4 to LCP B1.2-4\nOK Found and updated LCP A1 to LCP B1\n"
                 + "NOTFOUND LCP Z9 Not Found\nOK Successfully Saved", report);
             Assert.Equal("VERSION|AC1032\nBLOCK|*Model_Space\nINSERT|1A\nATTRIB|Location|LCP B1.2-4\n"
-                + "INSERT|1B\nATTRIB|Location|LCP A1 A.2-4\nINSERT|1C\nATTRIB|Location|LCP B1\n", Read(path));
+                + "INSERT|1B\nATTRIB|Location|LCP A1 A.2-4\nINSERT|1C\nATTRIB|Location|LCP B1\nINSERT|1D\nATTRIB|Location|LCP A1 A\n", Read(path));
             Assert.Equal(original, File.ReadAllText(path + ".~BAK"));
         }
 
