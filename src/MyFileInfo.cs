@@ -93,8 +93,7 @@ namespace AldaVio.ODA
                 {
                     byte[] hash = md5.ComputeHash(fs);
                     fs.Close();
-                    string dxHash = Convert.ToBase64String(hash);
-                     return (dxHash.Equals(md5Hash));
+                    return Convert.ToBase64String(hash).Equals(md5Hash);
                 }
         }
         internal static string GetMD5Hash(string fileNameAndPath)

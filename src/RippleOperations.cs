@@ -61,8 +61,7 @@ namespace AldaVio.ODA
             var tasks = new Task<List<RippleOpReturnValue>>[settings.TheDrawingsCollection.Count];
             for (int i = 0; i < settings.TheDrawingsCollection.Count; i++)
             {
-                var dp = settings.TheDrawingsCollection[i] as
-                         Drawings;
+                var dp = settings.TheDrawingsCollection[i];
                 string fileName = RelativeDrawingPathHelpers.GetFullPathFromRelPath(settings.ProjectPath, dp.DrawingPath);
                 // Each task starts at once on the thread pool, so drawings are processed in
                 // parallel and finish in no fixed order.
@@ -529,8 +528,7 @@ namespace AldaVio.ODA
             var tasks = new Task<List<RippleOpReturnValue>>[settings.TheDrawingsCollection.Count];
             for (int i = 0; i < settings.TheDrawingsCollection.Count; i++)
             {
-                var dp = settings.TheDrawingsCollection[i] as
-                         Drawings;
+                var dp = settings.TheDrawingsCollection[i];
                 string fileName = RelativeDrawingPathHelpers.GetFullPathFromRelPath(settings.ProjectPath, dp.DrawingPath);
                 tasks[i] = RippleLocationsToOneDrawing(settings, fileName, hostApp);
             }
@@ -1007,8 +1005,7 @@ namespace AldaVio.ODA
             var tasks = new Task<List<RippleOpReturnValue>>[settings.TheDrawingsCollection.Count];
             for (int i = 0; i < settings.TheDrawingsCollection.Count; i++)
             {
-                var dp = settings.TheDrawingsCollection[i] as
-                         Drawings;
+                var dp = settings.TheDrawingsCollection[i];
                 string fileName = RelativeDrawingPathHelpers.GetFullPathFromRelPath(settings.ProjectPath, dp.DrawingPath);
                 tasks[i] = RippleSignalTypesToOneDrawing(settings, fileName, hostApp);
             }
@@ -1277,7 +1274,7 @@ namespace AldaVio.ODA
                             }
                             else
                             {
-                                newColor = ColorHelperODA.FromStringOrInt(string.Format("{0}", pst.Color));
+                                newColor = ColorHelperODA.FromStringOrInt(pst.Color);
                             }
 
                             if (newColor == null)
@@ -1609,8 +1606,7 @@ namespace AldaVio.ODA
             var tasks = new Task<List<RippleOpReturnValue>>[settings.TheDrawingsCollection.Count];
             for (int i = 0; i < settings.TheDrawingsCollection.Count; i++)
             {
-                var dp = settings.TheDrawingsCollection[i] as
-                         Drawings;
+                var dp = settings.TheDrawingsCollection[i];
                 string fileName = RelativeDrawingPathHelpers.GetFullPathFromRelPath(settings.ProjectPath, dp.DrawingPath);
                 tasks[i] = RippleSystemsToOneDrawing(settings, fileName, hostApp);
             }
