@@ -109,9 +109,9 @@ namespace AldaVio.ODA
                 {
                     File.Copy(backupFileName, fileName, true);
                 }
-                var tasksTmp = RippleLocationDelimiterToOneDrawing(settings, fileName, hostApp);
+                var retryTask = RippleLocationDelimiterToOneDrawing(settings, fileName, hostApp);
                 // Reading Result blocks until the retry task has finished.
-                foreach (var result in tasksTmp.Result)
+                foreach (var result in retryTask.Result)
                 {
                     returnList.Add(result);
                 }
@@ -563,8 +563,8 @@ namespace AldaVio.ODA
                 {
                     File.Copy(backupFileName, fileName, true);
                 }
-                var tasksTmp = RippleLocationsToOneDrawing(settings, fileName, hostApp);
-                foreach (var result in tasksTmp.Result)
+                var retryTask = RippleLocationsToOneDrawing(settings, fileName, hostApp);
+                foreach (var result in retryTask.Result)
                 {
                     returnList.Add(result);
                 }
@@ -1040,8 +1040,8 @@ namespace AldaVio.ODA
                 {
                     File.Copy(backupFileName, fileName, true);
                 }
-                var tasksTmp = RippleSignalTypesToOneDrawing(settings, fileName, hostApp);
-                foreach (var result in tasksTmp.Result)
+                var retryTask = RippleSignalTypesToOneDrawing(settings, fileName, hostApp);
+                foreach (var result in retryTask.Result)
                 {
                     returnList.Add(result);
                 }
@@ -1641,8 +1641,8 @@ namespace AldaVio.ODA
                 {
                     File.Copy(backupFileName, fileName, true);
                 }
-                var tasksTmp = RippleSystemsToOneDrawing(settings, fileName, hostApp);
-                foreach (var result in tasksTmp.Result)
+                var retryTask = RippleSystemsToOneDrawing(settings, fileName, hostApp);
+                foreach (var result in retryTask.Result)
                 {
                     returnList.Add(result);
                 }
