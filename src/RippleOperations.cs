@@ -300,13 +300,13 @@ namespace AldaVio.ODA
                                     if (pEnt != null)
                                     {
                                         // We found a block reference so lets try to use it to get the LOCATION
-                                        MemoryTransaction mtrdbbtrovcpovlocaton =
+                                        MemoryTransaction mtrdbbtrovcpov =
                                             MemoryManager.GetMemoryManager().StartTransaction(Thread.CurrentThread.ManagedThreadId);
 
                                         OdDbAttribute locationAttribute = FindODAObjects.FindAttributeByTag(pEnt, "Location");
                                         if (locationAttribute == null)
                                         {
-                                            mm.StopTransaction(mtrdbbtrovcpovlocaton);
+                                            mm.StopTransaction(mtrdbbtrovcpov);
                                         }
                                         else
                                         {
@@ -368,7 +368,7 @@ namespace AldaVio.ODA
                                                 updatedAnyLocations++;
                                             }
 
-                                            mm.StopTransaction(mtrdbbtrovcpovlocaton);
+                                            mm.StopTransaction(mtrdbbtrovcpov);
                                         }
                                     }
 
